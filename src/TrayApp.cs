@@ -454,8 +454,10 @@ namespace Copyless
             {
                 this.app = app;
                 // Parent -3 is HWND_MESSAGE, so the window is never shown but still receives
-                // WM_HOTKEY (0x0312). Its wParam carries the id passed to RegisterHotKey.
-                CreateHandle(new CreateParams { Parent = new IntPtr(-3) }); // message-only
+                // WM_HOTKEY (0x0312). Its wParam carries the id passed to RegisterHotKey. Mono
+                // can't make a message-only window or one with a null caption, so there it is a
+                // hidden top-level window with an empty caption.
+                CreateHandle(new CreateParams { Caption = "", Parent = Type.GetType("Mono.Runtime") == null ? new IntPtr(-3) : IntPtr.Zero }); // message-only on Windows
             }
             protected override void WndProc(ref Message m)
             {

@@ -1,0 +1,4 @@
+// PLACEHOLDER
+namespace Copyless {
+    internal class OcrBox : System.Windows.Forms.Form { public void ShowAt(System.Drawing.Rectangle r) { } }
+}

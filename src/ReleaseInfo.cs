@@ -1,0 +1,4 @@
+// PLACEHOLDER
+namespace Copyless {
+    internal class ReleaseInfo { public string Tag; public System.Version Version; }
+}

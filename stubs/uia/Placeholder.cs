@@ -1,0 +1,2 @@
+// PLACEHOLDER
+namespace System.Windows.Automation { public class AutomationElement { } }
