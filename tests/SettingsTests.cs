@@ -1,13 +1,67 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
 using Xunit;
+
+// The tests share the static Settings, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace System.Runtime.CompilerServices
+{
+    internal sealed class ModuleInitializerAttribute : Attribute { }
+}
 
 namespace Copyless.Tests
 {
+    internal static class TestHome
+    {
+        // Keeps the tests' settings.ini and log.txt out of the user's own folder (Mono reads
+        // ApplicationData from XDG_CONFIG_HOME).
+        [ModuleInitializer]
+        internal static void Use()
+        {
+            var home = Path.Combine(Path.GetTempPath(), "copyless-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(home);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+        }
+    }
+
     public class SettingsTests
     {
         [Fact]
-        public void ParseModifiersReadsNone()
+        public void FirstLoadWritesDefaultsAndFileKeysMapToTheirFields()
         {
+            if (File.Exists(Settings.FilePath)) File.Delete(Settings.FilePath);
+            Assert.True(Settings.Load());
+            Assert.True(File.Exists(Settings.FilePath));
+
+            File.WriteAllText(Settings.FilePath, "copyonctrla = no\nAccessibilityFallback=off\nDebugLog=YES\n" +
+                "MinDragPixels=1\nExclude=Word.exe, gimp\n# Enabled=false\nbogus\n");
+            Assert.False(Settings.Load());
+            Assert.False(Settings.SelectAll);
+            Assert.False(Settings.UiaFallback);
+            Assert.True(Settings.Debug);
+            Assert.True(Settings.Enabled);
+            Assert.Equal(6, Settings.MinDragPixels);
+            Assert.True(Settings.IsExcluded("WORD"));
+            Assert.False(Settings.IsExcluded("mspaint"));
+
+            Settings.Save();
+            var text = File.ReadAllText(Settings.FilePath);
+            Assert.Contains("CopyOnCtrlA=False", text);
+            Assert.Contains("AccessibilityFallback=False", text);
+            Assert.Contains("Exclude=gimp, Word", text);
+            Settings.SelectAll = Settings.UiaFallback = true;
+            Settings.Debug = false;
+            Settings.Exclude.Clear();
+        }
+
+        [Fact]
+        public void DragModifiersParseInAnyOrderAndNoneTurnsTheDragOff()
+        {
+            Assert.Equal(new[] { 0x12, 0x11 }, Settings.ParseModifiers(" alt+Control "));
             Assert.Null(Settings.ParseModifiers("None"));
+            Assert.Null(Settings.ParseModifiers("Hyper"));
         }
     }
 }
