@@ -18,6 +18,7 @@ namespace Copyless
         public static volatile bool Debug = false;
         public static volatile bool AutoUpdate = true;
         public static string LastVersion = "";
+        public static string UpdateUrl = "https://api.github.com/repos/copyless/copyless/releases/latest";
 
         public static string ToggleHotkey = "Ctrl+Alt+C";
         public static string OcrHotkey = "Ctrl+Alt+O";
@@ -87,6 +88,7 @@ namespace Copyless
                     // Unknown keys are ignored, so a misspelt key leaves that setting at its
                     // current value.
                     case "lastversion": LastVersion = val; break;
+                    case "updateurl": UpdateUrl = val; break;
                     case "togglehotkey": ToggleHotkey = val; break;
                     case "ocrhotkey": OcrHotkey = val; break;
                     case "ocrdragmodifiers": OcrDragModifiers = val; break;
@@ -137,6 +139,8 @@ namespace Copyless
                 sb.AppendLine("ForceCtrlC=" + string.Join(", ", ForceKeystroke.OrderBy(s => s)));
                 sb.AppendLine("# Check for new releases every 6 hours and install them automatically.");
                 sb.AppendLine("AutoUpdate=" + AutoUpdate);
+                sb.AppendLine("# Where new releases are looked up (a GitHub-style latest release feed).");
+                sb.AppendLine("UpdateUrl=" + UpdateUrl);
                 sb.AppendLine("DebugLog=" + Debug);
                 sb.AppendLine("LastVersion=" + LastVersion);
                 // UTF-8 without a byte-order mark, so the first key isn't read with a hidden
