@@ -1,2 +1,0 @@
-// PLACEHOLDER
-namespace System.Windows.Automation { public class AutomationElement { } }
