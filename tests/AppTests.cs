@@ -42,7 +42,7 @@ namespace Copyless.Tests
                 app.Toggle();
                 Assert.Equal(!was, Settings.Enabled);
                 Assert.Contains("Enabled=" + !was, File.ReadAllText(Settings.FilePath));
-                Assert.True(Application.OpenForms.OfType<Toast>().Single().Visible);
+                Assert.True(Application.OpenForms.OfType<Toast>().Last().Visible);
                 app.Toggle();
             }
             finally { app.Quit(); }

@@ -32,6 +32,7 @@ namespace Copyless.Tests
         public void FirstLoadWritesDefaultsAndFileKeysMapToTheirFields()
         {
             if (File.Exists(Settings.FilePath)) File.Delete(Settings.FilePath);
+            Settings.Enabled = true;
             Assert.True(Settings.Load());
             Assert.True(File.Exists(Settings.FilePath));
 

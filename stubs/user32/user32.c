@@ -722,6 +722,12 @@ int GetCursorInfo(CURSORINFO *ci)
 
 unsigned GetClipboardSequenceNumber(void)
 {
-    init();
+    if (!init()) return 0;
+    /* A round trip brings in the owner changes made so far, as Windows counts them at once. */
+    XEvent e;
+    xlock(&gm);
+    XSync(gdpy, False);
+    while (XCheckTypedEvent(gdpy, fixes_event + XFixesSelectionNotify, &e)) clip_seq++;
+    pthread_mutex_unlock(&gm);
     return clip_seq;
 }
