@@ -86,6 +86,7 @@ namespace Copyless.Tests
             try
             {
                 Clipboard.SetText("earlier");
+                Assert.Equal("earlier", Clipboard.GetText());
                 Select("fresh");
                 ShiftRight(app.Watcher);
                 Until(() => app.Engine.PasteArmed);
