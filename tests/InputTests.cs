@@ -134,7 +134,7 @@ namespace Copyless.Tests
         }
 
         [Fact]
-        public void PausedOrShortDragCopiesNothing()
+        public void ShortDragNoTextCursorOrPausedCopiesNothing()
         {
             var app = new TrayApp(false);
             Settings.Debug = true;
@@ -142,14 +142,19 @@ namespace Copyless.Tests
             try
             {
                 var w = app.Watcher;
-                // A drag of 3 pixels is a click; the paused Shift selection after it marks when
-                // the engine has handled everything before.
+                // A drag of 3 pixels is a click; one of 10 reaches the engine, which finds no
+                // text cursor here. The paused Shift selection after them marks when the engine
+                // has handled everything before.
                 w.OnMouse(Native.WM_LBUTTONDOWN, new Native.POINT { X = 100, Y = 100 }, 5000);
                 w.OnMouse(Native.WM_LBUTTONUP, new Native.POINT { X = 103, Y = 100 }, 5100);
+                w.OnMouse(Native.WM_LBUTTONDOWN, new Native.POINT { X = 100, Y = 300 }, 9000);
+                w.OnMouse(Native.WM_LBUTTONUP, new Native.POINT { X = 110, Y = 300 }, 9100);
                 Settings.Enabled = false;
                 ShiftRight(w);
                 Until(() => LogSince(start).Contains("Shift selection: paused"));
-                Assert.DoesNotContain("drag", LogSince(start));
+                var log = LogSince(start);
+                Assert.Equal(1, log.Split('\n').Count(l => l.Contains("drag")));
+                Assert.Contains(": not over text", log);
             }
             finally { Settings.Enabled = true; Settings.Debug = false; app.Quit(); }
         }
