@@ -24,7 +24,7 @@ namespace Copyless.Tests
         }
 
         // Pumps the UI thread, which the engine's clipboard work runs on.
-        private static void Until(Func<bool> done)
+        internal static void Until(Func<bool> done)
         {
             var sw = Stopwatch.StartNew();
             while (!done())

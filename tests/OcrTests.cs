@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -34,17 +33,6 @@ namespace Copyless.Tests
             return File.ReadAllText(txt);
         }
 
-        private static void Until(Func<bool> done)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!done())
-            {
-                Assert.True(sw.Elapsed < TimeSpan.FromSeconds(30), "never happened");
-                Application.DoEvents();
-                Thread.Sleep(10);
-            }
-        }
-
         private static void Mouse(Form f, string what, MouseButtons b, int x, int y)
         {
             typeof(Control).GetMethod(what, BindingFlags.NonPublic | BindingFlags.Instance)
@@ -64,9 +52,9 @@ namespace Copyless.Tests
                 try
                 {
                     Clipboard.SetText("before");
-                    Until(() => !Ocr.LooksBlank(Ocr.CaptureScreen(shown.Bounds)));
+                    InputTests.Until(() => !Ocr.LooksBlank(Ocr.CaptureScreen(shown.Bounds)));
                     drawBox(app);
-                    Until(() => Clipboard.GetText() != "before");
+                    InputTests.Until(() => Clipboard.GetText() != "before");
                     Assert.Equal("Grab this text please", Clipboard.GetText());
                 }
                 finally { app.Quit(); }
@@ -109,7 +97,7 @@ namespace Copyless.Tests
                 w.OcrCurrent = new Native.POINT { X = 574, Y = 674 };
                 w.OcrDragging = true;
                 app.BeginOcrDrag();
-                Until(() => box.Any(b => b.Visible && b.Bounds == new Rectangle(45, 595, 530, 2)));
+                InputTests.Until(() => box.Any(b => b.Visible && b.Bounds == new Rectangle(45, 595, 530, 2)));
                 w.OcrDragging = false;
                 app.EndOcrDrag(w.OcrStart, w.OcrCurrent);
             });
