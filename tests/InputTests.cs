@@ -143,18 +143,16 @@ namespace Copyless.Tests
             {
                 var w = app.Watcher;
                 // A drag of 3 pixels is a click; one of 10 reaches the engine, which finds no
-                // text cursor here. The paused Shift selection after them marks when the engine
-                // has handled everything before.
+                // text cursor here.
                 w.OnMouse(Native.WM_LBUTTONDOWN, new Native.POINT { X = 100, Y = 100 }, 5000);
                 w.OnMouse(Native.WM_LBUTTONUP, new Native.POINT { X = 103, Y = 100 }, 5100);
                 w.OnMouse(Native.WM_LBUTTONDOWN, new Native.POINT { X = 100, Y = 300 }, 9000);
                 w.OnMouse(Native.WM_LBUTTONUP, new Native.POINT { X = 110, Y = 300 }, 9100);
+                Until(() => LogSince(start).Contains(": not over text"));
+                Assert.Equal(1, LogSince(start).Split('\n').Count(l => l.Contains("drag")));
                 Settings.Enabled = false;
                 ShiftRight(w);
                 Until(() => LogSince(start).Contains("Shift selection: paused"));
-                var log = LogSince(start);
-                Assert.Equal(1, log.Split('\n').Count(l => l.Contains("drag")));
-                Assert.Contains(": not over text", log);
             }
             finally { Settings.Enabled = true; Settings.Debug = false; app.Quit(); }
         }
