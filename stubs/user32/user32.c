@@ -19,7 +19,6 @@
 #include <X11/extensions/record.h>
 #include <X11/extensions/XTest.h>
 #include <X11/extensions/Xfixes.h>
-#include <dlfcn.h>
 #include <pthread.h>
 #include <stdio.h>
 #include <poll.h>
@@ -473,19 +472,6 @@ static int init(void)
 }
 
 /* ---------------------------------------------------------------- the exported calls */
-
-/* Mono's own config maps kernel32.dll to the process itself (__Internal), so the kernel32
- * stand-in beside this library is loaded into the global scope, where those calls are found. */
-__attribute__((constructor)) static void load_kernel32(void)
-{
-    Dl_info info;
-    char path[4096];
-    if (dladdr((void *)load_kernel32, &info) && strrchr(info.dli_fname, '/'))
-    {
-        snprintf(path, sizeof path, "%.*slibkernel32.so", (int)(strrchr(info.dli_fname, '/') + 1 - info.dli_fname), info.dli_fname);
-        dlopen(path, RTLD_NOW | RTLD_GLOBAL);
-    }
-}
 
 void *SetWindowsHookEx(int id, HookProc proc, void *hmod, unsigned thread)
 {
