@@ -589,32 +589,6 @@ unsigned SendInput(unsigned n, INPUT *inputs, int size)
     return n;
 }
 
-short GetAsyncKeyState(int vk)
-{
-    if (vk >= 0x10 && vk <= 0x12) /* Shift, Ctrl, Alt: either side */
-        return GetAsyncKeyState(0xA0 + (vk - 0x10) * 2) | GetAsyncKeyState(0xA1 + (vk - 0x10) * 2);
-    if (!init()) return 0;
-    int down = 0;
-    xlock(&dm);
-    if (vk == 1 || vk == 2 || vk == 4)
-    {
-        Window r, c;
-        int x, y;
-        unsigned mask;
-        XQueryPointer(dpy, DefaultRootWindow(dpy), &r, &c, &x, &y, &x, &y, &mask);
-        down = mask & (vk == 1 ? Button1Mask : vk == 2 ? Button3Mask : Button2Mask);
-    }
-    else
-    {
-        char keys[32];
-        int kc = XKeysymToKeycode(dpy, vk_keysym(vk));
-        XQueryKeymap(dpy, keys);
-        down = kc && (keys[kc / 8] & (1 << kc % 8));
-    }
-    pthread_mutex_unlock(&dm);
-    return down ? (short)0x8000 : 0;
-}
-
 static unsigned long prop(Window w, const char *name, Atom type)
 {
     Atom t;
