@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -89,17 +90,63 @@ namespace Copyless.Tests
             }
         }
 
+        // The schtasks.exe and cmd.exe stand-ins from stubs/, keeping the tasks in a folder of the
+        // tests' own.
+        private static void UseStubs()
+        {
+            var stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
+            if (!Environment.GetEnvironmentVariable("PATH").StartsWith(stubs))
+                Environment.SetEnvironmentVariable("PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Temp("data"));
+        }
+
         [Fact]
         public void StartWithWindowsAddsAndRemovesTheEntry()
         {
-            // The schtasks stand-in from stubs/, keeping its tasks in a folder of this test's own.
-            var stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
-            Environment.SetEnvironmentVariable("PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Temp("data"));
+            UseStubs();
             Startup.Enable(Temp("Copyless.exe"));
             Assert.True(Startup.IsEnabled());
             Startup.Disable();
             Assert.False(Startup.IsEnabled());
+        }
+
+        [Fact]
+        public void QuietUninstallRemovesTheTaskAndTheFolder()
+        {
+            UseStubs();
+            var was = Environment.CurrentDirectory;
+            // Under Mono, Program Files is "", so the install folder is ./Copyless.
+            Environment.CurrentDirectory = Temp("");
+            try
+            {
+                var dir = Path.GetFullPath(Installer.Dir);
+                Directory.CreateDirectory(dir);
+                Startup.CreateTask(Path.Combine(dir, "Copyless.exe"));
+                Assert.Equal(0, typeof(Icons).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "--uninstall", "--quiet" } }));
+                Assert.False(Startup.TaskExists());
+                InputTests.Until(() => !Directory.Exists(dir));
+            }
+            finally { Environment.CurrentDirectory = was; }
+        }
+
+        [Fact]
+        public void DontCopyInListsTheNotedAppsAndExcludesThem()
+        {
+            UseStubs();
+            var app = new TrayApp(false);
+            try
+            {
+                app.NoteApp("gedit");
+                var menu = (ContextMenuStrip)typeof(TrayApp).GetField("menu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app);
+                menu.Show(0, 0);
+                var item = menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Don't copy in...").DropDownItems[0];
+                Assert.Equal("gedit.exe", item.Text);
+                item.PerformClick();
+                Assert.True(Settings.IsExcluded("gedit"));
+                Assert.Contains("gedit", File.ReadAllText(Settings.FilePath));
+                menu.Close();
+            }
+            finally { Settings.SetExcluded("gedit", false); app.Quit(); }
         }
     }
 }

@@ -9,8 +9,9 @@ using Xunit;
 namespace Copyless.Tests
 {
     // The program's own TrayApp with its watcher and engine; the hook events are handed to the
-    // watcher as its hook procedures would. No app has focus, so Ctrl+C copies nothing and the
-    // accessibility fallback reads the selection (the X PRIMARY selection under Mono).
+    // watcher as its hook procedures would. Outside WithTextField no app has focus, so Ctrl+C
+    // copies nothing and the accessibility fallback reads the selection (the X PRIMARY selection
+    // under Mono).
     public class InputTests
     {
         private const uint Down = Native.WM_KEYDOWN, Up = Native.WM_KEYUP;
@@ -119,18 +120,57 @@ namespace Copyless.Tests
             finally { app.Quit(); }
         }
 
-        [Fact]
-        public void MiddleClickAwayFromTextPassesOn()
+        // The running program with the pointer over a text field (the I-beam) that has the focus.
+        private static void WithTextField(Action<TrayApp, TextBox> run)
         {
             var app = new TrayApp(false);
+            try
+            {
+                using (var f = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = new System.Drawing.Rectangle(200, 200, 300, 60) })
+                {
+                    var field = new TextBox { Text = "words in a field", Multiline = true, Dock = DockStyle.Fill };
+                    f.Controls.Add(field);
+                    f.Show();
+                    Cursor.Position = new System.Drawing.Point(250, 220);
+                    Until(() => field.Focus() && CopyEngine.IBeam());
+                    run(app, field);
+                }
+            }
+            finally { app.Quit(); }
+        }
+
+        [Fact]
+        public void DoubleClickInATextFieldIsCopied()
+        {
+            WithTextField((app, field) =>
+            {
+                Clipboard.SetText("before");
+                field.SelectAll();
+                var pt = new Native.POINT { X = 250, Y = 220 };
+                app.Watcher.OnMouse(Native.WM_LBUTTONDOWN, pt, 1000); app.Watcher.OnMouse(Native.WM_LBUTTONUP, pt, 1010);
+                app.Watcher.OnMouse(Native.WM_LBUTTONDOWN, pt, 1100); app.Watcher.OnMouse(Native.WM_LBUTTONUP, pt, 1110);
+                Until(() => Clipboard.GetText() == "words in a field");
+            });
+        }
+
+        [Fact]
+        public void MiddleClickPastesOverTextAndPassesOnElsewhere()
+        {
             bool old = Settings.MiddleClickPaste;
             Settings.MiddleClickPaste = true;
             try
             {
-                // No text field here, so the cursor is not the I-beam.
-                Assert.False(app.Watcher.OnMouse(Native.WM_MBUTTONDOWN, new Native.POINT { X = 5, Y = 5 }, 1000));
+                WithTextField((app, field) =>
+                {
+                    Clipboard.SetText(" pasted");
+                    Assert.True(app.Watcher.OnMouse(Native.WM_MBUTTONDOWN, new Native.POINT { X = 250, Y = 220 }, 1000));
+                    Until(() => field.Text.Contains(" pasted"));
+                    Cursor.Position = new System.Drawing.Point(5, 5);
+                    Until(() => !CopyEngine.IBeam());
+                    Assert.False(app.Watcher.OnMouse(Native.WM_MBUTTONDOWN, new Native.POINT { X = 5, Y = 5 }, 2000));
+                });
             }
-            finally { Settings.MiddleClickPaste = old; app.Quit(); }
+            finally { Settings.MiddleClickPaste = old; }
         }
 
         [Fact]
