@@ -95,8 +95,7 @@ namespace Copyless.Tests
         private static void UseStubs()
         {
             var stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
-            if (!Environment.GetEnvironmentVariable("PATH").StartsWith(stubs))
-                Environment.SetEnvironmentVariable("PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Temp("data"));
         }
 
