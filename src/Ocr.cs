@@ -174,16 +174,17 @@ namespace Copyless {
                 bmp.Save(ms, ImageFormat.Bmp);
                 bytes = ms.ToArray();
             }
-            var stream = new InMemoryRandomAccessStream();
-            var writer = new DataWriter(stream.GetOutputStreamAt(0));
-            writer.WriteBytes(bytes);
-            await Await(writer.StoreAsync());
-            // The stream is detached before the writer goes away, so the decoder can still read it
-            // after rewinding.
-            writer.DetachStream();
-            stream.Seek(0);
-            var decoder = await Await(BitmapDecoder.CreateAsync(stream));
-            return await Await(decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied));
+            using(var stream = new InMemoryRandomAccessStream()) {
+                var writer = new DataWriter(stream.GetOutputStreamAt(0));
+                writer.WriteBytes(bytes);
+                await Await(writer.StoreAsync());
+                // The stream is detached before the writer goes away, so the decoder can still read it
+                // after rewinding.
+                writer.DetachStream();
+                stream.Seek(0);
+                var decoder = await Await(BitmapDecoder.CreateAsync(stream));
+                return await Await(decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied));
+            }
         }
 
         // Bridges a WinRT async operation to a Task.

@@ -9,13 +9,15 @@ namespace Windows.Storage.Streams
 {
     public interface IOutputStream { }
 
-    public class InMemoryRandomAccessStream : IOutputStream
+    public class InMemoryRandomAccessStream : IOutputStream, System.IDisposable
     {
         internal readonly MemoryStream Data = new MemoryStream();
 
         public IOutputStream GetOutputStreamAt(ulong position) { Seek(position); return this; }
 
         public void Seek(ulong position) { Data.Position = (long)position; }
+
+        public void Dispose() { Data.Dispose(); }
     }
 
     public class DataWriter
