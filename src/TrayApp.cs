@@ -29,6 +29,7 @@ namespace Copyless
         public readonly InputWatcher Watcher;
 
         private string registered = "";
+        private Font bold;
         private bool snipping;
 
         public TrayApp(bool firstRun)
@@ -265,10 +266,13 @@ namespace Copyless
             RegisterHotkeys();
             UpdateTray();
 
+            // The items of the last opening are disposed, not only removed, so they don't pile up.
+            var old = menu.Items.Cast<ToolStripItem>().ToList();
             menu.Items.Clear();
+            foreach (var it in old) it.Dispose();
 
             var title = new ToolStripMenuItem("Copyless " + Updater.CurrentText) { Enabled = false };
-            title.Font = new Font(menu.Font, FontStyle.Bold);
+            title.Font = bold ?? (bold = new Font(menu.Font, FontStyle.Bold));
             menu.Items.Add(title);
 
             Check("Copy selected text automatically", Settings.ToggleHotkey, Settings.Enabled,

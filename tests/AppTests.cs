@@ -143,6 +143,11 @@ namespace Copyless.Tests
                 item.PerformClick();
                 Assert.True(Settings.IsExcluded("gedit"));
                 Assert.Contains("gedit", File.ReadAllText(Settings.FilePath));
+                var title = menu.Items[0];
+                menu.Close();
+                // Reopening rebuilds the menu and disposes the items of the last opening.
+                menu.Show(0, 0);
+                Assert.True(title.IsDisposed);
                 menu.Close();
             }
             finally { Settings.SetExcluded("gedit", false); app.Quit(); }
