@@ -147,7 +147,12 @@ namespace Copyless
                 // prefix.
                 File.WriteAllText(FilePath, sb.ToString(), new System.Text.UTF8Encoding(false));
             }
-            catch { }
+            catch (Exception e)
+            {
+                // The change stays in memory for this run; the user is told it will not last.
+                System.Windows.Forms.MessageBox.Show("The settings could not be saved to " + FilePath + ":\n" + e.Message,
+                    "Copyless", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+            }
         }
 
         private static bool Bool(string v, bool def)

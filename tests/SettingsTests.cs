@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Windows.Forms;
 using Xunit;
+using Timer = System.Windows.Forms.Timer;
 
 // The tests share the static Settings, so they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -55,6 +58,26 @@ namespace Copyless.Tests
             Settings.SelectAll = Settings.UiaFallback = true;
             Settings.Debug = false;
             Settings.Exclude.Clear();
+        }
+
+        [Fact]
+        public void SettingsThatCannotBeSavedAreReported()
+        {
+            // A folder where the file should be makes the write fail; the warning box is closed
+            // from inside its own message loop.
+            File.Delete(Settings.FilePath);
+            Directory.CreateDirectory(Settings.FilePath);
+            Form shown = null;
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += delegate
+            {
+                shown = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Copyless");
+                if (shown != null) shown.Close();
+            };
+            timer.Start();
+            try { Settings.Save(); }
+            finally { timer.Dispose(); Directory.Delete(Settings.FilePath); }
+            Assert.NotNull(shown);
         }
 
         [Fact]
