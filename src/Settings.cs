@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Windows.Forms;
 
 namespace Copyless
 {
@@ -150,8 +151,8 @@ namespace Copyless
             catch (Exception e)
             {
                 // The change stays in memory for this run; the user is told it will not last.
-                System.Windows.Forms.MessageBox.Show("The settings could not be saved to " + FilePath + ":\n" + e.Message,
-                    "Copyless", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                MessageBox.Show("The settings could not be saved to " + FilePath + ":\n" + e.Message,
+                    "Copyless", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
 

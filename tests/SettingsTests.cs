@@ -71,8 +71,8 @@ namespace Copyless.Tests
             var timer = new Timer { Interval = 50 };
             timer.Tick += delegate
             {
-                shown = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Copyless");
-                if (shown != null) shown.Close();
+                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Copyless");
+                if (box != null) { shown = box; box.Close(); }
             };
             timer.Start();
             try { Settings.Save(); }
