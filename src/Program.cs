@@ -80,8 +80,8 @@ namespace Copyless {
             Application.SetCompatibleTextRenderingDefault(false);
             Application.ThreadException += (s, e) => Log.Always("ui exception: " + e.Exception);
             AppDomain.CurrentDomain.UnhandledException += (s, e) => Log.Always("fatal: " + e.ExceptionObject);
-            bool autocopy = Settings.Load();
-            Application.Run(new TrayApp(autocopy));
+            bool firstRun = Settings.Load();
+            Application.Run(new TrayApp(firstRun));
             // The mutex is kept alive until the message loop ends, so the collector cannot release
             // the instance lock early.
             GC.KeepAlive(mutex);

@@ -216,15 +216,15 @@ namespace Copyless
         {
             // The old icons are disposed only after the tray has switched to the new ones, so the
             // tray never holds a disposed icon.
-            var old1 = iconOn;
-            var old2 = iconOff;
+            var oldOn = iconOn;
+            var oldOff = iconOff;
             iconOn = Icons.Tray(true);
             iconOff = Icons.Tray(false);
             // The null check covers the first call, made from the constructor before the
             // NotifyIcon exists.
             if (tray != null) tray.Icon = Settings.Enabled ? iconOn : iconOff;
-            if (old1 != null) old1.Dispose();
-            if (old2 != null) old2.Dispose();
+            if (oldOn != null) oldOn.Dispose();
+            if (oldOff != null) oldOff.Dispose();
         }
 
         private void UpdateTray()
@@ -559,13 +559,13 @@ namespace Copyless
                         toast.Pop("No OCR language installed", "Add a language with OCR in Windows Settings > Language.", true);
                         return;
                     }
-                    OcrOutcome out_ = await Ocr.Recognize(img);
+                    OcrOutcome outcome = await Ocr.Recognize(img);
 
-                    if (string.IsNullOrWhiteSpace(out_.Text)) { toast.Pop("No text found there", "Try a bigger box around the text.", true); return; }
+                    if (string.IsNullOrWhiteSpace(outcome.Text)) { toast.Pop("No text found there", "Try a bigger box around the text.", true); return; }
 
                     // The true flag keeps the text on the clipboard after exit, and the clipboard
                     // is retried 10 times, 25 ms apart, when another process holds it open.
-                    Clipboard.SetDataObject(out_.Text, true, 10, 25);
+                    Clipboard.SetDataObject(outcome.Text, true, 10, 25);
                 }
                 catch (Exception e) { Log.Always("ocr: " + e); toast.Pop("OCR failed", e.Message, true); }
             }
