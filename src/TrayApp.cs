@@ -196,8 +196,8 @@ namespace Copyless
         {
             // Named events let a second launch signal this instance. The Local prefix limits them
             // to the current session, and AutoReset means one Set produces one wake-up.
-            var show = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\Copyless.Show");
-            var quit = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\Copyless.Quit");
+            var show = new EventWaitHandle(false, EventResetMode.AutoReset, Program.ShowEventName);
+            var quit = new EventWaitHandle(false, EventResetMode.AutoReset, Program.QuitEventName);
             // The show wait repeats (executeOnlyOnce false), so every later launch shows the
             // balloon again. The quit wait below fires only once, since the process exits.
             ThreadPool.RegisterWaitForSingleObject(show, delegate
