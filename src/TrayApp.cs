@@ -38,7 +38,7 @@ namespace Copyless
             // so Invoke and BeginInvoke from hook, timer and pool threads marshal back to this
             // thread. Without a handle, BeginInvoke throws and PostToUi would drop every call
             // silently.
-            ui = new Control(); ui.CreateControl(); var h = ui.Handle;
+            ui = new Control(); ui.CreateControl(); _ = ui.Handle;
 
             LoadIcons();
             // The handler can fire on a system thread, so the icon reload is posted to the UI
@@ -521,7 +521,7 @@ namespace Copyless
             ocrBox.Invalidate();
         }
 
-        // ---------------------------------------------------------------- Win+Shift+S
+        // ---------------------------------------------------------------- OCR snip
 
         public void StartSnip()
         {
